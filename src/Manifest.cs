@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -86,6 +87,88 @@ namespace Graphite
 			if ((m.Files.Count + m.Res.Count).ToString() != lines[2].Substring(6).Trim())
 				throw new InvalidDataException("the file list is cut off");
 			return m;
+		}
+
+		// The server's side of Parse: "--make-manifest <game folder> <key file> <server folder>" writes the file list of the game
+		// folder (manifest.gz), its signature made with the RSA private key in the key file (manifest.sig) and each distinct
+		// content once under objects/. The launcher/ folder, the DevResource folder and the packed game data are not listed
+		// as files; each file in DevResource is listed as a resource under its file name.
+		public static int Make(string[] args)
+		{
+			if (args.Length < 4 || !Directory.Exists(args[1]) || !File.Exists(args[2]))
+			{
+				Console.Error.WriteLine("usage: FenraTor.exe --make-manifest <game folder> <key file> <server folder> (the game folder and key file must exist)");
+				return 1;
+			}
+			string gameDir = Path.GetFullPath(args[1]).TrimEnd('\\', '/');
+			string outDir = args[3];
+			Directory.CreateDirectory(outDir);
+			List<string> files = new List<string>();
+			List<string> res = new List<string>();
+			Dictionary<string, bool> objects = new Dictionary<string, bool>();
+			foreach (string p in Directory.GetFiles(gameDir, "*", SearchOption.AllDirectories))
+			{
+				string path = p.Substring(gameDir.Length + 1).Replace('\\', '/');
+				string top = path.Split('/')[0];
+				if (top.Equals("launcher", StringComparison.OrdinalIgnoreCase) || top.Equals("DevResource", StringComparison.OrdinalIgnoreCase))
+					continue;
+				bool data = path.Equals(Path.GetFileName(Arc.IndexPath(gameDir)), StringComparison.OrdinalIgnoreCase);
+				for (int i = 0; i < 8; i++)
+					data |= path.Equals(Path.GetFileName(Arc.DataPath(gameDir, i)), StringComparison.OrdinalIgnoreCase);
+				if (!data) files.Add(AddObject(p, outDir, objects) + " f " + path);
+			}
+			string dev = Path.Combine(gameDir, "DevResource");
+			if (Directory.Exists(dev))
+				foreach (string p in Directory.GetFiles(dev))
+					res.Add(AddObject(p, outDir, objects) + " r " + Path.GetFileName(p));
+			string version = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
+			StringBuilder list = new StringBuilder();
+			list.Append("elemental-manifest 2\nversion " + version + "\nfiles " + (files.Count + res.Count) + "\n");
+			foreach (string line in files) list.Append(line + "\n");
+			foreach (string line in res) list.Append(line + "\n");
+			byte[] raw = Encoding.UTF8.GetBytes(list.ToString());
+			byte[] sig;
+			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+			using (SHA256 sha = Updater.NewSha())
+			{
+				rsa.FromXmlString(File.ReadAllText(args[2]));
+				sig = rsa.SignHash(sha.ComputeHash(raw), CryptoConfig.MapNameToOID("SHA256"));
+			}
+			// The signature last: a client that sees the new signature finds the list that goes with it.
+			using (FileStream fs = File.Create(Path.Combine(outDir, "manifest.gz")))
+			using (GZipStream gz = new GZipStream(fs, CompressionMode.Compress))
+				gz.Write(raw, 0, raw.Length);
+			File.WriteAllBytes(Path.Combine(outDir, "manifest.sig"), sig);
+			Console.WriteLine("file list " + version + ": " + files.Count + " files, " + res.Count + " resources, " + objects.Count + " objects");
+			return 0;
+		}
+
+		// Writes the file's content under objects/ once, gzipped where that makes it smaller; returns "<sha> <size> <z|->".
+		private static string AddObject(string path, string outDir, Dictionary<string, bool> objects)
+		{
+			string sha;
+			using (SHA256 h = Updater.NewSha())
+			using (FileStream fs = File.OpenRead(path))
+				sha = Updater.Hex(h.ComputeHash(fs));
+			long size = new FileInfo(path).Length;
+			bool z;
+			if (!objects.TryGetValue(sha, out z))
+			{
+				string obj = Path.Combine(outDir, "objects", sha.Substring(0, 2), sha);
+				Directory.CreateDirectory(Path.GetDirectoryName(obj));
+				using (FileStream src = File.OpenRead(path))
+				using (FileStream dst = File.Create(obj + ".gz"))
+				using (GZipStream gz = new GZipStream(dst, CompressionMode.Compress))
+					src.CopyTo(gz);
+				z = new FileInfo(obj + ".gz").Length < size;
+				if (!z)
+				{
+					File.Delete(obj + ".gz");
+					File.Copy(path, obj, true);
+				}
+				objects[sha] = z;
+			}
+			return sha + " " + size + " " + (z ? "z" : "-");
 		}
 
 		private static bool Verify(byte[] raw, byte[] sig)

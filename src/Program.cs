@@ -61,7 +61,7 @@ namespace Graphite
 			}
 			if (args.Length > 0 && args[0] == "--make-manifest")
 			{
-				return 0;
+				return Manifest.Make(args);
 			}
 			try
 			{

@@ -434,7 +434,7 @@ internal class Updater
         sha.TransformFinalBlock(buf, 0, 0);
         return Hex(sha.Hash);
     }
-    static string Hex(byte[] b)
+    internal static string Hex(byte[] b)
     {
         StringBuilder sb = new StringBuilder(b.Length * 2);
         foreach (byte x in b) sb.Append(x.ToString("x2"));
