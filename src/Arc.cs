@@ -46,8 +46,8 @@ namespace Graphite
 		{
 			List<ArcEntry> list = new List<ArcEntry>();
 			string path = IndexPath(gameDir);
-			if (!System.IO.File.Exists(path)) return list;
-			string[] lines = System.IO.File.ReadAllLines(path);
+			if (!File.Exists(path)) return list;
+			string[] lines = File.ReadAllLines(path);
 			if (lines.Length == 0 || lines[0] != "elemental-index 1")
 				throw new InvalidDataException("the game data index has an unknown format");
 			for (int i = 1; i < lines.Length; i++)
