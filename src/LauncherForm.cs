@@ -32,7 +32,7 @@ namespace Graphite
 			Settings settings = Settings.Load(Path.Combine(gameDir, "launcher", "launcher.ini"));
 			updater = new Updater(
 				gameDir,
-				settings.UpdateUrl ?? "https://update.calriria.example/",
+				settings.UpdateUrl ?? Program.DefaultUpdateUrl,
 				settings.Update,
 				Application.ExecutablePath,
 				args,

@@ -11,6 +11,9 @@ namespace Graphite
 {
 	internal static class Program
 	{
+		// The update server's address where launcher.ini sets none.
+		internal const string DefaultUpdateUrl = "https://update.calriria.example/";
+
 		[STAThread]
 		private static int Main(string[] args)
 		{
@@ -119,7 +122,7 @@ namespace Graphite
 					Settings settings = Settings.Load(Path.Combine(gameDir, "launcher", "launcher.ini"));
 					Updater updater = new Updater(
 						gameDir,
-						settings.UpdateUrl ?? "https://update.calriria.example/",
+						settings.UpdateUrl ?? DefaultUpdateUrl,
 						settings.Update,
 						Application.ExecutablePath,
 						forwardArgs.ToString().Trim(),

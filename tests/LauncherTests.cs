@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -117,14 +117,10 @@ namespace Graphite.Tests
 			Assert.False(File.Exists(Path.Combine(dir, "launcher", "files.manifest")));
 		}
 
+		// Updater's own reader of the file list's gzip.
 		static byte[] Gunzip(byte[] packed)
 		{
-			using (GZipStream gz = new GZipStream(new MemoryStream(packed), CompressionMode.Decompress))
-			using (MemoryStream ms = new MemoryStream())
-			{
-				gz.CopyTo(ms);
-				return ms.ToArray();
-			}
+			return (byte[])typeof(Updater).GetMethod("Gunzip", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { packed });
 		}
 
 		[Fact]
