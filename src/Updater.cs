@@ -25,7 +25,7 @@ internal class Updater
     readonly string updDir;
     readonly string selfPath;                // this launcher, whatever the folder calls it
     readonly string restartArgs;             // the arguments this launcher was started with
-    string url;                              // the update server's address; switched to http for the run when https fails
+    string url;                              // the update server's address
     readonly bool justUpdated;               // this run came after the launcher replaced itself
     readonly bool enabled;
 
@@ -270,20 +270,10 @@ internal class Updater
     }
 
     // The server's list. The small signature file comes first: when it matches what the folder already has, the list itself is not downloaded.
-    // A certificate failure over https falls back to plain http once; that address is then kept for the run.
+    // A certificate failure over https is not passed by: the run goes on as when the server cannot be reached.
     Manifest Fetch(Manifest local)
     {
-        try { return FetchFrom(url, local); }
-        catch (WebException e)
-        {
-            bool cert = e.Status == WebExceptionStatus.SecureChannelFailure || e.Status == WebExceptionStatus.TrustFailure;
-            if (!cert || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) throw;
-            string plain = "http://" + url.Substring(8);
-            Log("https failed (" + e.Message + "), using http");
-            Manifest m = FetchFrom(plain, local);
-            url = plain;
-            return m;
-        }
+        return FetchFrom(url, local);
     }
     Manifest FetchFrom(string url, Manifest local)
     {
@@ -624,7 +614,11 @@ internal class Updater
                     err.Close();
                     whole = true;       // the partial file has the whole object in it already
                 }
-                else throw;
+                else
+                {
+                    if (err != null) err.Close();
+                    throw;
+                }
             }
 
             if (!whole)

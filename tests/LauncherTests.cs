@@ -115,6 +115,16 @@ namespace Graphite.Tests
 			}
 			Assert.Contains("the file list has a bad signature", Help.Log(dir));
 			Assert.False(File.Exists(Path.Combine(dir, "launcher", "files.manifest")));
+
+			// a server that fails over https is not asked again over plain http
+			string https = Help.NewDir();
+			using (Server s = new Server(server))
+			{
+				Help.Ini(https, "UpdateUrl=https" + s.Url.Substring(4) + "\n");
+				Assert.Equal(1, Help.RunLauncher("--update-only --game-dir \"" + https + "\""));
+			}
+			Assert.Contains("update server: ", Help.Log(https));
+			Assert.DoesNotContain("bad signature", Help.Log(https));
 		}
 
 		// Updater's own reader of the file list's gzip.
