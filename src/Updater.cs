@@ -25,7 +25,7 @@ internal class Updater
     readonly string updDir;
     readonly string selfPath;                // this launcher, whatever the folder calls it
     readonly string restartArgs;             // the arguments this launcher was started with
-    string url;                              // the update server's address
+    readonly string url;                     // the update server's address
     readonly bool justUpdated;               // this run came after the launcher replaced itself
     readonly bool enabled;
 
