@@ -17,25 +17,18 @@ namespace Graphite
 		[STAThread]
 		private static int Main(string[] args)
 		{
-			string gameDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(new char[]
-			{
-				'\\'
-			});
+			string gameDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
 			bool updated = false;
 			bool updateOnly = false;
 			bool full = false;
 			string screenshotPath = null;
 			string screenshotPage = null;
 			StringBuilder forwardArgs = new StringBuilder();
-			int i;
-			for (i = 0; i < args.Length; i++)
+			for (int i = 0; i < args.Length; i++)
 			{
 				if (args[i] == "--game-dir" && i + 1 < args.Length)
 				{
-					gameDir = (args[i = i + 1]).TrimEnd(new char[]
-					{
-						'\\'
-					});
+					gameDir = args[++i].TrimEnd('\\');
 					forwardArgs.Append(" --game-dir \"" + gameDir + "\"");
 				}
 				else if (args[i] == "--updated")
@@ -55,11 +48,11 @@ namespace Graphite
 				}
 				else if (args[i] == "--screenshot" && i + 1 < args.Length)
 				{
-					screenshotPath = args[i = i + 1];
+					screenshotPath = args[++i];
 				}
 				else if (args[i] == "--screenshot-page" && i + 1 < args.Length)
 				{
-					screenshotPage = args[i = i + 1];
+					screenshotPage = args[++i];
 				}
 			}
 			if (args.Length > 0 && args[0] == "--make-manifest")
@@ -70,7 +63,7 @@ namespace Graphite
 			{
 				// The setter can throw where a protocol is unsupported, and the default protocols
 				// then stay.
-				ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 			}
 			catch (Exception)
 			{
@@ -84,9 +77,8 @@ namespace Graphite
 				// The path is trimmed, made full and lower-cased, so "C:\Games\X\" and
 				// "c:\games\x" give the same hash and share one mutex.
 				byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(gameDir).ToLowerInvariant()));
-				for (int j = 0; j < hash.Length; j++)
+				foreach (byte b in hash)
 				{
-					byte b = hash[j];
 					hex.Append(b.ToString("x2"));
 				}
 				pathHash = hex.ToString();
