@@ -151,7 +151,7 @@ internal class Updater
                 return;
             }
             VersionText = m.Version;
-            Log("file list " + m.Version + ", " + m.Files.Count + " files, " + m.Res.Count + " resources" + (remote == null ? " (local copy)" : ((object)remote == (object)local ? " (unchanged on the server)" : "")));
+            Log("file list " + m.Version + ", " + m.Files.Count + " files, " + m.Res.Count + " resources" + (remote == null ? " (local copy)" : (remote == local ? " (unchanged on the server)" : "")));
             // The launcher replaces itself first and restarts if it did; the game files and the game data follow.
             if (remote != null && SelfUpdate(m)) return;
             List<ManifestEntry> need = Check(m, full);
@@ -159,7 +159,7 @@ internal class Updater
             int mismatch = need.Count + plan.Need.Count;
             if (mismatch == 0 && plan.Drop == 0)
             {
-                if (remote != null && (object)remote != (object)local)
+                if (remote != null && remote != local)
                 {
                     RemoveObsolete(local, m);
                     SaveLocal(m);
@@ -187,7 +187,7 @@ internal class Updater
             WaitFree(need, plan);
             ApplyRes(plan);                          // the game data first, then the files
             Apply(need);
-            if (remote != null && (object)remote != (object)local)
+            if (remote != null && remote != local)
             {
                 RemoveObsolete(local, m);
                 SaveLocal(m);
@@ -904,7 +904,7 @@ internal class Updater
                                 sha.Initialize();
                                 while (left > 0)
                                 {
-                                    int k = open.Read(buf, 0, (int)Math.Min((long)buf.Length, left));
+                                    int k = open.Read(buf, 0, (int)Math.Min(buf.Length, left));
                                     if (k <= 0) break;
                                     if (!plain) Arc.Xor(buf, 0, k, xp);
                                     sha.TransformBlock(buf, 0, k, null, 0);
