@@ -273,10 +273,6 @@ internal class Updater
     // A certificate failure over https is not passed by: the run goes on as when the server cannot be reached.
     Manifest Fetch(Manifest local)
     {
-        return FetchFrom(url, local);
-    }
-    Manifest FetchFrom(string url, Manifest local)
-    {
         Exception last = null;
         for (int attempt = 0; attempt < 3; attempt++)
         {
