@@ -73,15 +73,9 @@ namespace Graphite
 			string pathHash;
 			using (MD5 md5 = MD5.Create())
 			{
-				StringBuilder hex = new StringBuilder();
 				// The path is trimmed, made full and lower-cased, so "C:\Games\X\" and
 				// "c:\games\x" give the same hash and share one mutex.
-				byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(gameDir).ToLowerInvariant()));
-				foreach (byte b in hash)
-				{
-					hex.Append(b.ToString("x2"));
-				}
-				pathHash = hex.ToString();
+				pathHash = Updater.Hex(md5.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(gameDir).ToLowerInvariant())));
 			}
 			Mutex mutex = new Mutex(false, "FenraTor_" + pathHash);
 			bool acquired;
